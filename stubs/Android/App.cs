@@ -8,215 +8,204 @@ using Android.Graphics.Drawables;
 using Android.OS;
 using Android.Views;
 
-namespace Android.App
+namespace Android.App;
+
+public sealed class ActivityAttribute : Attribute
 {
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ActivityAttribute : Attribute
+    public string? Label;
+    public bool Exported, MainLauncher, ExcludeFromRecents;
+    public LaunchMode LaunchMode;
+}
+
+public sealed class ServiceAttribute : Attribute
+{
+    public bool Exported;
+    public ForegroundService ForegroundServiceType;
+}
+
+public class Application : Context;
+
+public class Activity : Context
+{
+    public Intent? Intent { get; private set; }
+    public Window? Window { get; } = new();
+    public View? ContentView { get; private set; }
+    public Media.Stream VolumeControlStream { get; set; }
+
+    protected virtual void OnCreate(Bundle? savedInstanceState) { }
+    protected virtual void OnStart() { }
+    protected virtual void OnResume() { }
+    protected virtual void OnPause() { }
+    protected virtual void OnStop() { }
+    protected virtual void OnDestroy() { }
+    public virtual bool OnKeyDown(Keycode keyCode, KeyEvent? e) => false;
+    public virtual bool OnKeyUp(Keycode keyCode, KeyEvent? e) => false;
+    public void SetContentView(View view) => ContentView = view;
+    // API 27 members: off Android the code takes the window flags branch.
+    public void SetShowWhenLocked(bool on) { }
+    public void SetTurnScreenOn(bool on) { }
+    // The user says yes to every request.
+    public void RequestPermissions(string[] permissions, int requestCode) { lock (Phone.Granted) Phone.Granted.UnionWith(permissions); }
+
+    public void Finish()
     {
-        public string? Label { get; set; }
-        public bool Exported { get; set; }
-        public bool MainLauncher { get; set; }
-        public bool ExcludeFromRecents { get; set; }
-        public LaunchMode LaunchMode { get; set; }
+        var visible = this == Phone.Top && !Phone.Hidden;
+        if (visible) OnPause();
+        Phone.Screens.Remove(this);
+        if (visible) Phone.Top?.Show();
+        if (visible) OnStop();
+        OnDestroy();
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ServiceAttribute : Attribute
+    /// <summary>Android's order: old OnPause; new OnCreate, OnStart, OnResume; old OnStop.</summary>
+    internal static void Launch(Intent intent)
     {
-        public bool Exported { get; set; }
-        public ForegroundService ForegroundServiceType { get; set; }
+        var old = Phone.Top;
+        if (old?.GetType() == intent.Component && (intent.Flags.HasFlag(ActivityFlags.SingleTop)
+            || intent.Component.GetCustomAttribute<ActivityAttribute>()?.LaunchMode == LaunchMode.SingleTop))
+        {
+            Phone.Open();
+            return;
+        }
+        var visible = old is not null && !Phone.Hidden;
+        if (visible) old!.OnPause();
+        var next = (Activity)Activator.CreateInstance(intent.Component)!;
+        next.Intent = intent;
+        Phone.Screens.Add(next);
+        Phone.Hidden = false;
+        next.OnCreate(null); next.OnStart(); next.OnResume();
+        if (visible) old!.OnStop();
     }
 
-    public class Application : Context;
+    internal void Hide() { OnPause(); OnStop(); }
+    internal void Show() { OnStart(); OnResume(); }
+}
 
-    public class Activity : Context
+public enum StartCommandResult { NotSticky }
+public enum StartCommandFlags { None }
+public enum StopForegroundFlags { Remove }
+
+public abstract class Service : Context
+{
+    private static int starts;
+    private int foregroundId;
+
+    public abstract IBinder? OnBind(Intent? intent);
+    public virtual void OnCreate() { }
+    public virtual StartCommandResult OnStartCommand(Intent? intent, StartCommandFlags flags, int startId) => StartCommandResult.NotSticky;
+    public virtual void OnDestroy() { }
+
+    public void StartForeground(int id, Notification notification)
     {
-        public Intent? Intent { get; private set; }
-        public Window? Window { get; } = new();
-        public View? ContentView { get; private set; }
-        public Media.Stream VolumeControlStream { get; set; }
-        public bool ShowWhenLocked { get; private set; }
-        public bool TurnScreenOn { get; private set; }
-
-        protected virtual void OnCreate(Bundle? savedInstanceState) { }
-        protected virtual void OnStart() { }
-        protected virtual void OnResume() { }
-        protected virtual void OnPause() { }
-        protected virtual void OnStop() { }
-        protected virtual void OnDestroy() { }
-        public virtual bool OnKeyDown(Keycode keyCode, KeyEvent? e) => false;
-        public virtual bool OnKeyUp(Keycode keyCode, KeyEvent? e) => false;
-        public void SetContentView(View view) => ContentView = view;
-        public void SetShowWhenLocked(bool on) => ShowWhenLocked = on;
-        public void SetTurnScreenOn(bool on) => TurnScreenOn = on;
-        // The user says yes to every request.
-        public void RequestPermissions(string[] permissions, int requestCode) { lock (Phone.Granted) Phone.Granted.UnionWith(permissions); }
-
-        public void Finish()
-        {
-            var visible = this == Phone.Top && !Phone.Hidden;
-            if (visible) OnPause();
-            Phone.Screens.Remove(this);
-            if (visible && Phone.Top is { } below) { below.OnStart(); below.OnResume(); }
-            if (visible) OnStop();
-            OnDestroy();
-        }
-
-        /// <summary>Android's order: old OnPause; new OnCreate, OnStart, OnResume; old OnStop.</summary>
-        internal static void Launch(Intent intent)
-        {
-            var old = Phone.Top;
-            if (old?.GetType() == intent.Component && (intent.Flags.HasFlag(ActivityFlags.SingleTop)
-                || intent.Component.GetCustomAttribute<ActivityAttribute>()?.LaunchMode == LaunchMode.SingleTop))
-            {
-                Phone.Open();
-                return;
-            }
-            var visible = old is not null && !Phone.Hidden;
-            if (visible) old!.OnPause();
-            var next = (Activity)Activator.CreateInstance(intent.Component)!;
-            next.Intent = intent;
-            Phone.Screens.Add(next);
-            Phone.Hidden = false;
-            next.OnCreate(null); next.OnStart(); next.OnResume();
-            if (visible) old!.OnStop();
-        }
-
-        internal void Hide() { OnPause(); OnStop(); }
-        internal void Show() { OnStart(); OnResume(); }
+        foregroundId = id;
+        Phone.Notifications.Notify(id, notification);
     }
 
-    public enum StartCommandResult { Sticky = 1, NotSticky = 2 }
-    [Flags] public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
-    [Flags] public enum StopForegroundFlags { Remove = 1, Detach = 2 }
+    public void StartForeground(int id, Notification notification, ForegroundService type) => StartForeground(id, notification);
 
-    public abstract class Service : Context
+    public void StopForeground(StopForegroundFlags flags) => Phone.Notifications.Cancel(foregroundId);
+
+    public void StopSelf()
     {
-        private static int starts;
-        private int foregroundId;
-
-        public abstract IBinder? OnBind(Intent? intent);
-        public virtual void OnCreate() { }
-        public virtual StartCommandResult OnStartCommand(Intent? intent, StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
-        public virtual void OnDestroy() { }
-
-        public void StartForeground(int id, Notification notification)
-        {
-            foregroundId = id;
-            Phone.Notifications.Notify(id, notification);
-        }
-
-        public void StartForeground(int id, Notification notification, ForegroundService type) => StartForeground(id, notification);
-
-        public void StopForeground(StopForegroundFlags flags)
-        {
-            if (flags.HasFlag(StopForegroundFlags.Remove)) Phone.Notifications.Cancel(foregroundId);
-        }
-
-        public void StopSelf()
-        {
-            if (Phone.Services.GetValueOrDefault(GetType()) == this && Phone.Services.Remove(GetType())) OnDestroy();
-        }
-
-        /// <summary>Creates the service once, then hands it every start.</summary>
-        internal static void Start(Intent intent)
-        {
-            if (!Phone.Services.TryGetValue(intent.Component, out var service))
-            {
-                Phone.Services[intent.Component] = service = (Service)Activator.CreateInstance(intent.Component)!;
-                service.OnCreate();
-            }
-            service.OnStartCommand(intent, 0, ++starts);
-        }
+        if (Phone.Services.GetValueOrDefault(GetType()) == this && Phone.Services.Remove(GetType())) OnDestroy();
     }
 
-    public enum NotificationImportance { Low = 2, Default = 3, High = 4 }
-    public enum NotificationVisibility { Secret = -1, Private = 0, Public = 1 }
-    [Flags] public enum PendingIntentFlags { UpdateCurrent = 0x8000000, Immutable = 0x4000000 }
-
-    public sealed class NotificationChannel(string id, string name, NotificationImportance importance)
+    /// <summary>Creates the service once, then hands it every start.</summary>
+    internal static void Start(Intent intent)
     {
-        public string Id => id;
-        public string Name => name;
-        public NotificationImportance Importance => importance;
-        public string? Description { get; set; }
+        if (!Phone.Services.TryGetValue(intent.Component, out var service))
+        {
+            Phone.Services[intent.Component] = service = (Service)Activator.CreateInstance(intent.Component)!;
+            service.OnCreate();
+        }
+        service.OnStartCommand(intent, 0, ++starts);
+    }
+}
+
+public enum NotificationImportance { Low, High }
+public enum NotificationVisibility { Private, Public }
+[Flags] public enum PendingIntentFlags { UpdateCurrent = 1, Immutable = 2 }
+
+public sealed class NotificationChannel(string id, string name, NotificationImportance importance)
+{
+    public string Id => id;
+    public string? Description;
+}
+
+public sealed class Notification
+{
+    public const string CategoryMessage = "msg";
+    public string? ChannelId, Title, Text;
+    public bool Ongoing, AutoCancel;
+    public PendingIntent? ContentIntent, FullScreenIntent;
+    public readonly List<Action> Actions = [];
+
+    public sealed class Builder
+    {
+        private readonly Notification built = new();
+        public Builder(Context context, string channelId) => built.ChannelId = channelId;
+        public Builder SetSmallIcon(int icon) => this;
+        public Builder SetContentTitle(string? title) { built.Title = title; return this; }
+        public Builder SetContentText(string? text) { built.Text = text; return this; }
+        public Builder SetContentIntent(PendingIntent? intent) { built.ContentIntent = intent; return this; }
+        public Builder SetFullScreenIntent(PendingIntent? intent, bool highPriority) { built.FullScreenIntent = intent; return this; }
+        public Builder SetOngoing(bool ongoing) { built.Ongoing = ongoing; return this; }
+        public Builder SetAutoCancel(bool autoCancel) { built.AutoCancel = autoCancel; return this; }
+        public Builder SetOnlyAlertOnce(bool once) => this;
+        public Builder SetVisibility(NotificationVisibility visibility) => this;
+        public Builder SetCategory(string? category) => this;
+        public Builder AddAction(Action? action) { built.Actions.Add(action!); return this; }
+        public Notification Build() => built;
     }
 
-    public sealed class Notification
+    public sealed class Action(string? title, PendingIntent? intent)
     {
-        public const string CategoryMessage = "msg";
-        public string? ChannelId, Title, Text;
-        public bool Ongoing, AutoCancel;
-        public PendingIntent? ContentIntent, FullScreenIntent;
-        public readonly List<Action> Actions = [];
+        public string? Title => title;
+        public PendingIntent? ActionIntent => intent;
 
-        public sealed class Builder
+        public sealed class Builder(Icon? icon, string? title, PendingIntent? intent)
         {
-            private readonly Notification built = new();
-            public Builder(Context context, string channelId) => built.ChannelId = channelId;
-            public Builder SetSmallIcon(int icon) => this;
-            public Builder SetContentTitle(string? title) { built.Title = title; return this; }
-            public Builder SetContentText(string? text) { built.Text = text; return this; }
-            public Builder SetContentIntent(PendingIntent? intent) { built.ContentIntent = intent; return this; }
-            public Builder SetFullScreenIntent(PendingIntent? intent, bool highPriority) { built.FullScreenIntent = intent; return this; }
-            public Builder SetOngoing(bool ongoing) { built.Ongoing = ongoing; return this; }
-            public Builder SetAutoCancel(bool autoCancel) { built.AutoCancel = autoCancel; return this; }
-            public Builder SetOnlyAlertOnce(bool once) => this;
-            public Builder SetVisibility(NotificationVisibility visibility) => this;
-            public Builder SetCategory(string? category) => this;
-            public Builder AddAction(Action? action) { built.Actions.Add(action!); return this; }
-            public Notification Build() => built;
-        }
-
-        public sealed class Action(string? title, PendingIntent? intent)
-        {
-            public string? Title => title;
-            public PendingIntent? ActionIntent => intent;
-
-            public sealed class Builder(Icon? icon, string? title, PendingIntent? intent)
-            {
-                public Action Build() => new(title, intent);
-            }
-        }
-    }
-
-    public sealed class NotificationManager
-    {
-        public readonly Dictionary<string, NotificationChannel> Channels = [];
-        public readonly SortedDictionary<int, Notification> Posted = [];
-
-        public void CreateNotificationChannel(NotificationChannel channel) => Channels[channel.Id] = channel;
-        public bool CanUseFullScreenIntent() => true;
-        public void Cancel(int id) => Posted.Remove(id);
-
-        public void Notify(int id, Notification notification)
-        {
-            Posted[id] = notification;
-            // Android opens a full-screen intent at once while the phone is locked.
-            if (notification.FullScreenIntent is { } screen && Phone.Locked) screen.Send();
+            public Action Build() => new(title, intent);
         }
     }
+}
 
-    public sealed class PendingIntent
+public sealed class NotificationManager
+{
+    public readonly Dictionary<string, NotificationChannel> Channels = [];
+    public readonly SortedDictionary<int, Notification> Posted = [];
+
+    public void CreateNotificationChannel(NotificationChannel channel) => Channels[channel.Id] = channel;
+    public bool CanUseFullScreenIntent() => true;
+    public void Cancel(int id) => Posted.Remove(id);
+
+    public void Notify(int id, Notification notification)
     {
-        private readonly Context context;
-        private readonly Intent intent;
-        private readonly bool service;
-
-        private PendingIntent(Context context, Intent intent, bool service) => (this.context, this.intent, this.service) = (context, intent, service);
-
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new(context, intent, false);
-        public static PendingIntent GetService(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new(context, intent, true);
-
-        public void Send()
-        {
-            if (service) context.StartService(intent);
-            else context.StartActivity(intent);
-        }
+        Posted[id] = notification;
+        // Android opens a full-screen intent at once while the phone is locked.
+        if (notification.FullScreenIntent is { } screen && Phone.Locked) screen.Send();
     }
+}
 
-    public sealed class KeyguardManager
+public sealed class PendingIntent
+{
+    private readonly Context context;
+    private readonly Intent intent;
+    private readonly bool service;
+
+    private PendingIntent(Context context, Intent intent, bool service) => (this.context, this.intent, this.service) = (context, intent, service);
+
+    public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new(context, intent, false);
+    public static PendingIntent GetService(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new(context, intent, true);
+
+    public void Send()
     {
-        public bool IsKeyguardLocked => Phone.Locked;
+        if (service) context.StartService(intent);
+        else context.StartActivity(intent);
     }
+}
+
+public sealed class KeyguardManager
+{
+    public bool IsKeyguardLocked => Phone.Locked;
 }

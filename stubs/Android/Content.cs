@@ -44,8 +44,7 @@ namespace Android.Content
             _ => null,
         };
 
-        public ISharedPreferences? GetSharedPreferences(string? name, FileCreationMode mode) =>
-            Phone.Settings.GetOrAdd(name ?? "", _ => new SharedPreferences());
+        public SharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => Phone.Settings.GetOrAdd(name, _ => new());
 
         public Permission CheckSelfPermission(string permission) => Phone.IsGranted(permission) ? Permission.Granted : Permission.Denied;
 
@@ -71,25 +70,13 @@ namespace Android.Content
         public void RemoveExtra(string name) => extras.Remove(name);
     }
 
-    public interface ISharedPreferences
+    /// <summary>Kept for the process's life; it is its own editor, and an edit is written at once.</summary>
+    public sealed class SharedPreferences
     {
-        bool GetBoolean(string? key, bool defValue);
-        ISharedPreferencesEditor? Edit();
-    }
-
-    public interface ISharedPreferencesEditor
-    {
-        ISharedPreferencesEditor? PutBoolean(string? key, bool value);
-        void Apply();
-    }
-
-    /// <summary>Kept for the process's life; an edit is written at once.</summary>
-    public sealed class SharedPreferences : ISharedPreferences, ISharedPreferencesEditor
-    {
-        private readonly ConcurrentDictionary<string, object> values = new();
-        public bool GetBoolean(string? key, bool defValue) => values.TryGetValue(key ?? "", out var value) ? (bool)value : defValue;
-        public ISharedPreferencesEditor? Edit() => this;
-        public ISharedPreferencesEditor? PutBoolean(string? key, bool value) { values[key ?? ""] = value; return this; }
+        private readonly ConcurrentDictionary<string, bool> values = new();
+        public bool GetBoolean(string key, bool defValue) => values.GetValueOrDefault(key, defValue);
+        public SharedPreferences Edit() => this;
+        public SharedPreferences PutBoolean(string key, bool value) { values[key] = value; return this; }
         public void Apply() { }
     }
 }
