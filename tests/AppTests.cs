@@ -1,5 +1,5 @@
 using Android;
-using Android.Media;
+using Android.Views;
 using Android.Widget;
 using Xunit;
 
@@ -14,7 +14,7 @@ namespace Bisim.Tests;
 /// </summary>
 public sealed class AppTests : IAsyncLifetime
 {
-    private const string Talk = "نگه\u200cدار و صحبت کن";
+    private const string Talk = "نگه\u200cدار و صحبت کن", Sending = "در حال ارسال • برای پایان رها کنید";
     private RadioServer server = null!;
     private long heard;
     private string otherState = "";
@@ -52,24 +52,24 @@ public sealed class AppTests : IAsyncLifetime
     }
 
     /// <summary>The view with this text, or whose hint starts with it.</summary>
-    private static TextView View(string text) =>
+    private static TextView Find(string text) =>
         On(() => Phone.Views().Cast<TextView>().First(v => v.Text == text || v.Hint?.StartsWith(text) == true));
 
     private static bool Shown(string text) => Phone.Views().Any(v => ((TextView)v).Text == text);
 
-    private static void Tap(string text) => Phone.Run(() => Phone.Tap(View(text)));
+    private static void Tap(string text) => Phone.Run(() => Phone.Tap(Find(text)));
 
-    private static void Touch(string text, Android.Views.MotionEventActions action) => Phone.Run(() => Phone.Touch(View(text), action));
+    private static void Touch(string text, MotionEventActions action) => Phone.Run(() => Phone.Touch(Find(text), action));
 
     private void Connect(string token = "secret", string? address = null, string name = "ali", bool lan = true)
     {
         Phone.Run(() =>
         {
-            View("آدرس سرور").Text = address ?? $"ws://127.0.0.1:{server.Port}/";
-            View("نام کاربری").Text = name;
-            View("کلید ورود").Text = token;
-            ((CheckBox)View("اجازه ws:// در شبکه محلی")).Checked = lan;
-            Phone.Tap(View("اتصال"));
+            Find("آدرس سرور").Text = address ?? $"ws://127.0.0.1:{server.Port}/";
+            Find("نام کاربری").Text = name;
+            Find("کلید ورود").Text = token;
+            ((CheckBox)Find("اجازه ws:// در شبکه محلی")).Checked = lan;
+            Phone.Tap(Find("اتصال"));
         });
     }
 
@@ -118,8 +118,8 @@ public sealed class AppTests : IAsyncLifetime
         ConnectToAlpha();
         Until(() => Shown("اعضا: reza، ali"));
         Assert.True(On(() => Phone.Notifications.Posted[200].Ongoing));
-        Assert.False(On(() => View("alpha").Enabled));
-        Assert.True(On(() => View("bravo").Enabled));
+        Assert.False(On(() => Find("alpha").Enabled));
+        Assert.True(On(() => Find("bravo").Enabled));
     }
 
     [Fact]
@@ -138,12 +138,12 @@ public sealed class AppTests : IAsyncLifetime
     {
         using var other = Other();
         ConnectToAlpha();
-        Touch(Talk, Android.Views.MotionEventActions.Down);
+        Touch(Talk, MotionEventActions.Down);
         Until(() => RadioService.Current!.Transmitting && Interlocked.Read(ref heard) >= 640);
-        Touch("در حال ارسال • برای پایان رها کنید", Android.Views.MotionEventActions.Up);
+        Touch(Sending, MotionEventActions.Up);
         Until(() => otherState.Contains("\"speakerId\":null"));
         OtherSpeaks(other);
-        Touch(Talk, Android.Views.MotionEventActions.Down);
+        Touch(Talk, MotionEventActions.Down);
         Until(() => RadioService.LastMessage.StartsWith("کانال اشغال است"));
     }
 
@@ -160,12 +160,13 @@ public sealed class AppTests : IAsyncLifetime
     [Fact]
     public void DisconnectEndsTheServiceAndItsNotifications()
     {
+        static bool Ended() => Phone.Services.Count == 0 && Phone.Notifications.Posted.Count == 0;
         ConnectToAlpha();
         Tap("قطع اتصال");
-        Until(() => Phone.Services.Count == 0 && Phone.Notifications.Posted.Count == 0);
+        Until(Ended);
         ConnectToAlpha();
         Phone.Run(() => Phone.TapNotification(200, 1));
-        Until(() => Phone.Services.Count == 0 && Phone.Notifications.Posted.Count == 0);
+        Until(Ended);
         ConnectToAlpha();
         server.DisposeAsync().AsTask().Wait();
         Until(() => RadioService.LastMessage.StartsWith("ارتباط با سرور قطع شد") && Phone.Services.Count == 0);
@@ -182,9 +183,9 @@ public sealed class AppTests : IAsyncLifetime
         other.Command("release");
         Phone.Run(() => Phone.TapNotification(201, 0));
         Until(() => Phone.Top is ReplyActivity && RadioService.Current!.Speaker is null);
-        Touch(Talk, Android.Views.MotionEventActions.Down);
+        Touch(Talk, MotionEventActions.Down);
         Until(() => Interlocked.Read(ref heard) >= 640);
-        Touch("در حال ارسال • برای پایان رها کنید", Android.Views.MotionEventActions.Up);
+        Touch(Sending, MotionEventActions.Up);
         Until(() => !RadioService.Current!.Transmitting);
         Phone.Run(() => Phone.VolumeUp(down: true));
         Until(() => RadioService.Current!.Transmitting);
@@ -212,13 +213,14 @@ public sealed class AppTests : IAsyncLifetime
     [Fact]
     public void MaxVolumeHoldsWhilePlayingAndRestoresWhenUnticked()
     {
-        var before = Phone.Audio.GetStreamVolume(Android.Media.Stream.VoiceCall);
+        static int Volume() => Phone.Audio.GetStreamVolume(Android.Media.Stream.VoiceCall);
+        var before = Volume();
         using var other = Other();
         Tap("صدای دریافتی با بیشترین بلندی");
         ConnectToAlpha();
         OtherSpeaks(other);
-        Until(() => Phone.Audio.GetStreamVolume(Android.Media.Stream.VoiceCall) == AudioManager.MaxVolume);
+        Until(() => Volume() == Android.Media.AudioManager.MaxVolume);
         Tap("صدای دریافتی با بیشترین بلندی");
-        Assert.Equal(before, Phone.Audio.GetStreamVolume(Android.Media.Stream.VoiceCall));
+        Assert.Equal(before, Volume());
     }
 }

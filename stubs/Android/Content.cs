@@ -20,15 +20,15 @@ namespace Android
 
 namespace Android.Content.PM
 {
-    public enum ForegroundService { TypeMediaPlayback = 2 }
-    public enum LaunchMode { Multiple, SingleTop, SingleTask, SingleInstance }
-    public enum Permission { Denied = -1, Granted = 0 }
+    public enum ForegroundService { TypeMediaPlayback }
+    public enum LaunchMode { Multiple, SingleTop }
+    public enum Permission { Granted, Denied }
 }
 
 namespace Android.Content
 {
-    [Flags] public enum ActivityFlags { SingleTop = 0x20000000, NewTask = 0x10000000 }
-    public enum FileCreationMode { Private = 0 }
+    [Flags] public enum ActivityFlags { SingleTop = 1, NewTask = 2 }
+    public enum FileCreationMode { Private }
 
     public abstract class Context
     {
@@ -85,7 +85,7 @@ namespace Android.OS
 {
     public sealed class Bundle;
     public interface IBinder;
-    [Flags] public enum WakeLockFlags { Partial = 1 }
+    public enum WakeLockFlags { Partial }
 
     /// <summary>
     /// The main thread: runs in order what is posted to it, and carries a SynchronizationContext
@@ -110,7 +110,6 @@ namespace Android.OS
 
         internal void Post(Action action) => queue.Add(action);
         public override void Post(SendOrPostCallback callback, object? state) => Post(() => callback(state));
-        public override void Send(SendOrPostCallback callback, object? state) => Run(() => callback(state));
 
         /// <summary>Runs the action on the main thread and waits for it, passing on its exception.</summary>
         public void Run(Action action)

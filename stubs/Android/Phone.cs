@@ -106,8 +106,8 @@ public static class Phone
         for (var i = 0; i < views.Count; i++)
         {
             var view = (TextView)views[i];
-            text.Append($"{i} {view.GetType().Name} «{(view.Text is null or "" && view.Hint is not null ? "(" + view.Hint + ")" : view.Text)}»");
-            text.AppendLine((view.Enabled ? "" : " disabled") + (view is CompoundButton { Checked: true } ? " checked" : ""));
+            text.AppendLine($"{i} {view.GetType().Name} «{view.Text}»{(view.Hint is null ? "" : $" ({view.Hint})")}"
+                + (view.Enabled ? "" : " disabled") + (view is CompoundButton { Checked: true } ? " checked" : ""));
         }
         foreach (var (id, notification) in Notifications.Posted)
         {
@@ -133,7 +133,7 @@ public static class Phone
             case "home": Home(); break;
             case "open": Open(); break;
             case "back": Top?.Finish(); break;
-            case not "": Console.WriteLine("commands: type N TEXT, tap N, press N|volume, release N|volume, notice ID [ACTION], lock, unlock, home, open, back, quit"); break;
+            case not "": Console.WriteLine("unknown command; README.md lists them"); break;
         }
     }
 

@@ -4,6 +4,7 @@
 using Android.Content;
 using Android.Graphics;
 using Android.Views;
+#pragma warning disable CS9113 // the stand-in ignores what only the real API uses
 
 namespace Android.Graphics
 {
@@ -42,8 +43,6 @@ namespace Android.Views
 
     public sealed class KeyEvent(KeyEventActions action, Keycode code)
     {
-        public KeyEventActions Action => action;
-        public Keycode KeyCode => code;
         public int RepeatCount { get; init; }
     }
 
@@ -90,8 +89,6 @@ namespace Android.Views
         public class LayoutParams(int width, int height)
         {
             public const int MatchParent = -1, WrapContent = -2;
-            public int Width => width;
-            public int Height => height;
         }
     }
 }

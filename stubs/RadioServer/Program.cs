@@ -102,10 +102,8 @@ public sealed class RadioServer : IAsyncDisposable
                 channels[channel].Add(member);
                 Announce(channel);
                 break;
-            case "request" when member.Joined is null:
-                member.Send(new { type = "error", message = "اول وارد یک کانال شوید" });
-                break;
-            case "request" when floors.ContainsKey(member.Joined):
+            // Outside any channel there is no floor to have.
+            case "request" when member.Joined is null || floors.ContainsKey(member.Joined):
                 member.Send(new { type = "busy" });
                 break;
             case "request":
