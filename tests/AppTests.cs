@@ -158,7 +158,7 @@ public sealed class AppTests : IAsyncLifetime
     }
 
     [Fact]
-    public void DisconnectEndsTheServiceAndItsNotifications()
+    public async Task DisconnectEndsTheServiceAndItsNotifications()
     {
         static bool Ended() => Phone.Services.Count == 0 && Phone.Notifications.Posted.Count == 0;
         ConnectToAlpha();
@@ -168,7 +168,7 @@ public sealed class AppTests : IAsyncLifetime
         Phone.Run(() => Phone.TapNotification(200, 1));
         Until(Ended);
         ConnectToAlpha();
-        server.DisposeAsync().AsTask().Wait();
+        await server.DisposeAsync();
         Until(() => RadioService.LastMessage.StartsWith("ارتباط با سرور قطع شد") && Phone.Services.Count == 0);
     }
 

@@ -59,7 +59,7 @@ public sealed class AudioRecord(AudioSource source, int sampleRate, ChannelIn ch
 
     public void StartRecording()
     {
-        file = Phone.Microphone is { } path ? File.OpenRead(path) : null;
+        file = Phone.Microphone is { Length: > 0 } path ? File.OpenRead(path) : null;
         clock.Start();
     }
 
@@ -86,7 +86,7 @@ public sealed class AudioTrack : Java.Lang.Object
 
     public int Write(byte[] audioData, int offsetInBytes, int sizeInBytes)
     {
-        if (Phone.Speaker is { } path)
+        if (Phone.Speaker is { Length: > 0 } path)
             using (var file = new FileStream(path, FileMode.Append)) file.Write(audioData, offsetInBytes, sizeInBytes);
         Interlocked.Add(ref Phone.Played, sizeInBytes);
         return sizeInBytes;
