@@ -5,8 +5,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using System.Text.Json;
-using AndroidApp = Android.App.Application;
-using Bundle = Android.OS.Bundle;
 
 namespace Bisim;
 
@@ -123,7 +121,7 @@ public sealed class RadioService : Service
             switch (json.GetProperty("type").GetString())
             {
                 case "welcome":
-                    myId = json.GetProperty("id").GetString()!;
+                    myId = json.GetProperty("id").GetString();
                     Channels = json.GetProperty("channels").EnumerateArray().Select(c => c.GetString()!).ToArray();
                     // The audio route is set up only after the server welcomes the client; a
                     // VoiceAudio constructor failure lands in the catch below and disconnects.
@@ -203,7 +201,7 @@ public sealed class RadioService : Service
         // send nothing to the server.
         var wasTalking = ptt.Cancel();
         if (wasTalking) radio?.Command("release");
-                    audio?.Stop();
+        audio?.Stop();
         Changed?.Invoke();
     }
 
@@ -320,7 +318,7 @@ public sealed class ReplyActivity : Activity
         // The volume keys are taken for push-to-talk, so this only sets the stream for other
         // volume changes.
         VolumeControlStream = Android.Media.Stream.VoiceCall;
-        var root = new LinearLayout(this!) { Orientation = Orientation.Vertical, LayoutDirection = Android.Views.LayoutDirection.Rtl };
+        var root = new LinearLayout(this) { Orientation = Orientation.Vertical, LayoutDirection = Android.Views.LayoutDirection.Rtl };
         root.SetGravity(Android.Views.GravityFlags.Center);
         root.SetPadding(36, 72, 36, 60);
         root.SetBackgroundColor(Android.Graphics.Color.Rgb(12, 22, 35));
