@@ -18,7 +18,7 @@ public sealed class RadioClient : IDisposable
     /// sends never overlap and commands keep their order.
     /// </summary>
     private readonly Channel<(byte[] Data, WebSocketMessageType Kind)> outgoing =
-        System.Threading.Channels.Channel.CreateUnbounded<(byte[], WebSocketMessageType)>(new UnboundedChannelOptions { SingleReader = true });
+        Channel.CreateUnbounded<(byte[], WebSocketMessageType)>(new UnboundedChannelOptions { SingleReader = true });
     private volatile bool disposed;
 
     public event Action<JsonElement>? Message;

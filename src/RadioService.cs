@@ -318,35 +318,35 @@ public sealed class ReplyActivity : Activity
         // The volume keys are taken for push-to-talk, so this only sets the stream for other
         // volume changes.
         VolumeControlStream = Android.Media.Stream.VoiceCall;
-        var root = new LinearLayout(this) { Orientation = Orientation.Vertical, LayoutDirection = Android.Views.LayoutDirection.Rtl };
-        root.SetGravity(Android.Views.GravityFlags.Center);
+        var root = new LinearLayout(this) { Orientation = Orientation.Vertical, LayoutDirection = LayoutDirection.Rtl };
+        root.SetGravity(GravityFlags.Center);
         root.SetPadding(36, 72, 36, 60);
         root.SetBackgroundColor(Android.Graphics.Color.Rgb(12, 22, 35));
-        var title = new TextView(this) { Text = "پاسخ بی‌سیم", TextSize = 29, Gravity = Android.Views.GravityFlags.Center };
+        var title = new TextView(this) { Text = "پاسخ بی‌سیم", TextSize = 29, Gravity = GravityFlags.Center };
         title.SetTextColor(Android.Graphics.Color.White);
         root.AddView(title);
-        status = new TextView(this) { TextSize = 17, Gravity = Android.Views.GravityFlags.Center };
+        status = new TextView(this) { TextSize = 17, Gravity = GravityFlags.Center };
         status.SetTextColor(Android.Graphics.Color.Rgb(34, 204, 170));
-        var statusParams = new LinearLayout.LayoutParams(Android.Views.ViewGroup.LayoutParams.MatchParent,
-            Android.Views.ViewGroup.LayoutParams.WrapContent)
+        var statusParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent,
+            ViewGroup.LayoutParams.WrapContent)
         { TopMargin = 35, BottomMargin = 35 };
         root.AddView(status, statusParams);
         talk = new Button(this) { TextSize = 22, Text = "نگه‌دار و صحبت کن" };
-        root.AddView(talk, new LinearLayout.LayoutParams(Android.Views.ViewGroup.LayoutParams.MatchParent, 200));
+        root.AddView(talk, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, 200));
         talk.Touch += (_, e) =>
         {
-            if (e.Event?.Action == Android.Views.MotionEventActions.Down) { Press(); e.Handled = true; }
-            else if (e.Event?.Action is Android.Views.MotionEventActions.Up or Android.Views.MotionEventActions.Cancel)
+            if (e.Event?.Action == MotionEventActions.Down) { Press(); e.Handled = true; }
+            else if (e.Event?.Action is MotionEventActions.Up or MotionEventActions.Cancel)
             { Release(); e.Handled = true; }
         };
         var note = new TextView(this)
         {
             Text = "کلید افزایش صدا را نگه دارید و صحبت کنید.\nبا رهاکردن کلید، ارسال پایان می‌یابد.\nقفل گوشی باز نمی‌شود.",
-            TextSize = 14, Gravity = Android.Views.GravityFlags.Center,
+            TextSize = 14, Gravity = GravityFlags.Center,
         };
         note.SetTextColor(Android.Graphics.Color.LightGray);
-        var noteParams = new LinearLayout.LayoutParams(Android.Views.ViewGroup.LayoutParams.MatchParent,
-            Android.Views.ViewGroup.LayoutParams.WrapContent)
+        var noteParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent,
+            ViewGroup.LayoutParams.WrapContent)
         { TopMargin = 28 };
         root.AddView(note, noteParams);
         var close = new Button(this) { Text = "بستن صفحه پاسخ" };
@@ -377,9 +377,9 @@ public sealed class ReplyActivity : Activity
         RadioService.Current?.EndTalk();
     }
 
-    public override bool OnKeyDown(Android.Views.Keycode keyCode, Android.Views.KeyEvent? e)
+    public override bool OnKeyDown(Keycode keyCode, KeyEvent? e)
     {
-        if (keyCode == Android.Views.Keycode.VolumeUp)
+        if (keyCode == Keycode.VolumeUp)
         {
             // Key repeats from holding the volume key are ignored; only the first down starts
             // talking.
@@ -389,9 +389,9 @@ public sealed class ReplyActivity : Activity
         return base.OnKeyDown(keyCode, e);
     }
 
-    public override bool OnKeyUp(Android.Views.Keycode keyCode, Android.Views.KeyEvent? e)
+    public override bool OnKeyUp(Keycode keyCode, KeyEvent? e)
     {
-        if (keyCode == Android.Views.Keycode.VolumeUp) { Release(); return true; }
+        if (keyCode == Keycode.VolumeUp) { Release(); return true; }
         return base.OnKeyUp(keyCode, e);
     }
 

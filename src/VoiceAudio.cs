@@ -21,7 +21,7 @@ public sealed class VoiceAudio : IDisposable
     /// Holds at most 12 frames; when full the oldest is dropped so playback lag stays bounded
     /// instead of growing.
     /// </summary>
-    private readonly System.Threading.Channels.Channel<byte[]> playback = System.Threading.Channels.Channel.CreateBounded<byte[]>(
+    private readonly Channel<byte[]> playback = Channel.CreateBounded<byte[]>(
         new BoundedChannelOptions(12) { FullMode = BoundedChannelFullMode.DropOldest });
     private readonly CancellationTokenSource stop = new();
     private readonly object volumeGate = new();
@@ -144,8 +144,8 @@ public sealed class VoiceAudio : IDisposable
         {
             // 640 bytes of 16-bit mono at 16000 Hz is 320 samples, one 20 ms frame; the recorder
             // buffer is at least 3200 bytes, 100 ms.
-            var size = Math.Max(3200, AudioRecord.GetMinBufferSize(SampleRate, ChannelIn.Mono, Android.Media.Encoding.Pcm16bit));
-            using var recorder = new AudioRecord(AudioSource.VoiceCommunication, SampleRate, ChannelIn.Mono, Android.Media.Encoding.Pcm16bit, size);
+            var size = Math.Max(3200, AudioRecord.GetMinBufferSize(SampleRate, ChannelIn.Mono, Encoding.Pcm16bit));
+            using var recorder = new AudioRecord(AudioSource.VoiceCommunication, SampleRate, ChannelIn.Mono, Encoding.Pcm16bit, size);
             if (recorder.State != State.Initialized) throw new InvalidOperationException("Microphone unavailable");
             recorder.StartRecording();
             var buffer = new byte[640];
@@ -180,7 +180,7 @@ public sealed class VoiceAudio : IDisposable
     {
         try
         {
-            var size = Math.Max(3200, AudioTrack.GetMinBufferSize(SampleRate, ChannelOut.Mono, Android.Media.Encoding.Pcm16bit));
+            var size = Math.Max(3200, AudioTrack.GetMinBufferSize(SampleRate, ChannelOut.Mono, Encoding.Pcm16bit));
             using var track = new AudioTrack.Builder()
                 .SetAudioAttributes(new AudioAttributes.Builder()
                     .SetUsage(AudioUsageKind.VoiceCommunication)!
@@ -188,7 +188,7 @@ public sealed class VoiceAudio : IDisposable
                     .Build()!)!
                 .SetAudioFormat(new AudioFormat.Builder()
                     .SetSampleRate(SampleRate)!
-                    .SetEncoding(Android.Media.Encoding.Pcm16bit)!
+                    .SetEncoding(Encoding.Pcm16bit)!
                     .SetChannelMask(ChannelOut.Mono)!
                     .Build()!)!
                 .SetBufferSizeInBytes(size)!
